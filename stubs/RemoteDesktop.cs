@@ -49,11 +49,11 @@ namespace AxMSTSCLib
         public short Connected { get; private set; }
 
         public event EventHandler OnConnecting, OnConnected, OnLoginComplete;
-        public event EventHandler OnAutoReconnected;
+        public event IMsTscAxEvents_OnDisconnectedEventHandler OnDisconnected;
         // With no login and no control of its own, the stand-in never raises these three.
+        public event EventHandler OnAutoReconnected;
         public event IMsTscAxEvents_OnLogonErrorEventHandler OnLogonError;
         public event IMsTscAxEvents_OnFatalErrorEventHandler OnFatalError;
-        public event IMsTscAxEvents_OnDisconnectedEventHandler OnDisconnected;
 
         public void BeginInit() { }
         public void EndInit() { }
