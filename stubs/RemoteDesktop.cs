@@ -80,7 +80,7 @@ namespace AxMSTSCLib
                 }
                 catch (Exception) { }
                 Post(socket, delegate {
-                    Drop(); Connected = 0;
+                    Disconnect();
                     if (OnDisconnected != null) OnDisconnected(this, new IMsTscAxEvents_OnDisconnectedEvent(reason));
                 });
             });
