@@ -245,8 +245,8 @@ namespace RedlineOperation
                         ShowFailure("本次会话已结束（" + reason + "）。\r\n请返回启动器后重试。");
                     });
                 };
-                ((System.ComponentModel.ISupportInitialize)rdp).BeginInit();
-                surface.Controls.Add(rdp); ((System.ComponentModel.ISupportInitialize)rdp).EndInit(); rdp.BringToFront();
+                rdp.BeginInit();
+                surface.Controls.Add(rdp); rdp.EndInit(); rdp.BringToFront();
                 // The password is dropped right after Configure. The timeout starts before Connect
                 // so a connect that never reports back is still caught.
                 rdp.Initialize(); rdp.Configure(profile,pendingPassword); pendingPassword=null; deadline.Start(); info.Text="正在登录…"; rdp.Connect();
