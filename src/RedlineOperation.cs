@@ -69,7 +69,7 @@ namespace RedlineOperation
             Button arrow = new Button { Text = "▾", Location = new Point(248,4), Size = new Size(35,38), FlatStyle=FlatStyle.Flat, BackColor=Style.Field, ForeColor=Style.Muted, TabStop=false, Cursor=Cursors.Hand};
             arrow.FlatAppearance.BorderSize = 0; accountFrame.Controls.Add(arrow);
             ContextMenuStrip menu = new ContextMenuStrip{ BackColor=Style.Field, ForeColor=Style.Ink, ShowImageMargin=false};
-            foreach (ServerProfile item in profiles) { ServerProfile value=item; ToolStripItem menuItem=menu.Items.Add(item.Name); menuItem.Click += delegate { account.Text=value.Name; password.Clear(); password.Focus(); SetStatus("准备就绪。",false); }; }
+            foreach (ServerProfile item in profiles) { menu.Items.Add(item.Name).Click += delegate { account.Text=item.Name; password.Clear(); password.Focus(); SetStatus("准备就绪。",false); }; }
             arrow.Click += delegate { menu.Show(accountFrame,new Point(0,accountFrame.Height)); };
             this.Disposed += delegate { menu.Dispose(); };
 
@@ -100,7 +100,7 @@ namespace RedlineOperation
             FormClosing += delegate(object s, FormClosingEventArgs e) { if(session!=null && !session.IsDisposed){ e.Cancel=true; session.Activate(); } else password.Clear(); };
             Shown += delegate { if(!preview){ password.Focus(); } FitScreen(); };
             // Tab order: account, password, remember, start.
-            TextBox[] order = {account,password}; foreach(TextBox item in order) item.TabIndex = item==account?0:1;
+            account.TabIndex=0; password.TabIndex=1;
             remember.TabIndex=2; start.TabIndex=3;
         }
 
