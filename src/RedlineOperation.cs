@@ -18,7 +18,7 @@ namespace RedlineOperation
         SessionForm session;
         readonly bool preview;
         [DllImport("user32.dll")] static extern bool ReleaseCapture();
-        [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr window, int message, int a, int b);
+        [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr window, int message, int wParam, int lParam);
         public string VisibleAccount { get { return account.Text; } }
         public bool HasPassword { get { return password.Text.Length > 0; } }
 
@@ -188,8 +188,8 @@ namespace RedlineOperation
             Panel toolbar=new Panel{Dock=DockStyle.Top,Height=46,BackColor=Style.Dark,Padding=new Padding(16,6,12,6)};
             Label name=new Label{Text="赤域行动  /  "+value.Name,Dock=DockStyle.Left,Width=218,TextAlign=ContentAlignment.MiddleLeft,ForeColor=Style.Ink,Font=Style.Font(11,FontStyle.Bold)};
             Button back=Style.Button("返回启动器",115); back.Dock=DockStyle.Right; back.Click+=delegate{Close();};
-            Button full=Style.Button("全屏 / 返回",115); full.Dock=DockStyle.Right; full.Click+=delegate{ToggleFullscreen();};
-            toolbar.Controls.Add(info); toolbar.Controls.Add(name); toolbar.Controls.Add(full); toolbar.Controls.Add(back);
+            Button fullscreen=Style.Button("全屏 / 返回",115); fullscreen.Dock=DockStyle.Right; fullscreen.Click+=delegate{ToggleFullscreen();};
+            toolbar.Controls.Add(info); toolbar.Controls.Add(name); toolbar.Controls.Add(fullscreen); toolbar.Controls.Add(back);
             waiting.Text="准备行动…"; surface.Controls.Add(waiting); Controls.Add(surface); Controls.Add(toolbar);
             Shown += delegate { BeginSession(); };
             deadline.Tick += delegate {
